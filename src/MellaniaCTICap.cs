@@ -176,7 +176,7 @@ internal class MellaniaCTICap : IDisposable
             mMonitorThread.Start();
             
             var info = new ProcessStartInfo {
-               FileName = @"helper\MellaniaCTICapProcess.exe",
+               FileName = AppDomain.CurrentDomain.BaseDirectory + @"helper\MellaniaCTICapProcess.exe",
                Arguments = $"{mAppName} {id}",
                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory + @"\helper",
                CreateNoWindow = true,
@@ -194,6 +194,7 @@ internal class MellaniaCTICap : IDisposable
             mMonitoringProcess.OutputDataReceived += (sender, e) =>
             {
                 Log.WriteLine("mMonitoringProcess: " + e.Data);
+                if (string.IsNullOrEmpty(e.Data)) return;
                 mContext.Post(_ =>
                 {
                     if (OutputCommand != null) {
@@ -273,7 +274,7 @@ internal class MellaniaCTICap : IDisposable
             string microphoneName = iMicrophoneName;
             
             var info = new ProcessStartInfo {
-                FileName = @"helper\HardPhoneProcess.exe",
+                FileName = AppDomain.CurrentDomain.BaseDirectory + @"helper\HardPhoneProcess.exe",
                 ArgumentList = { mAppName, id.ToString(), microphoneName ?? "", iStopTime.ToString() },
                 WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory + @"\helper",
                 CreateNoWindow = true,

@@ -80,7 +80,7 @@ namespace LorlaRia
         private string mPipeName;
         private int mPid;
         private NamedPipeClientStream mPipeClient;
-        private StreamWriter? mStreamWriter;
+        private TextWriter? mStreamWriter;
         public event EventHandler<HardPhoneReq>? HardPhoneReqEvent;
 
         private NamedPipe()
@@ -98,9 +98,9 @@ namespace LorlaRia
                 // Waits at most one second for the parent's pipe server, and throws on timeout.
                 mPipeClient.Connect(1000);
 
-                mStreamWriter = new StreamWriter(mPipeClient);
-                // AutoFlush sends each message line as soon as it is written.
-                mStreamWriter.AutoFlush = true;
+                // AutoFlush sends each message line as soon as it is written; Synchronized finishes
+                // each write before the next send starts one.
+                mStreamWriter = TextWriter.Synchronized(new StreamWriter(mPipeClient) { AutoFlush = true });
 
                 // 親プロセスが終了していたら自分も終了
                 System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
@@ -247,24 +247,29 @@ namespace LorlaRia
                             break;
                         }
                         Log.WriteLine("sr.ReadLineAsync(): " + json);
-                        // Malformed JSON or a JSON null ends the whole loop through the catch
-                        // rather than skipping the line.
-                        var req = JsonSerializer.Deserialize<Request>(json);
-                        Log.WriteLine("command       :" + req.command);
-                        switch (req.command)
+                        try
                         {
-                            case "changeHardPhone":
-                                Log.WriteLine("microphoneName:" + req.microphoneName);
-                                Log.WriteLine(string.Format("stopTime      :{0}", req.stopTime));
-                                HardPhoneReqEvent?.Invoke(this, new HardPhoneReq(true, req.microphoneName, req.stopTime));
-                                break;
-                            case "stopHardPhone":
-                                HardPhoneReqEvent?.Invoke(this, new HardPhoneReq(false, "", 0));
-                                break;
-                            case "abort":
-                                Log.WriteLine("abort Request:");
-                                Application.Exit();
-                                break;
+                            var req = JsonSerializer.Deserialize<Request>(json);
+                            Log.WriteLine("command       :" + req.command);
+                            switch (req.command)
+                            {
+                                case "changeHardPhone":
+                                    Log.WriteLine("microphoneName:" + req.microphoneName);
+                                    Log.WriteLine(string.Format("stopTime      :{0}", req.stopTime));
+                                    HardPhoneReqEvent?.Invoke(this, new HardPhoneReq(true, req.microphoneName, req.stopTime));
+                                    break;
+                                case "stopHardPhone":
+                                    HardPhoneReqEvent?.Invoke(this, new HardPhoneReq(false, "", 0));
+                                    break;
+                                case "abort":
+                                    Log.WriteLine("abort Request:");
+                                    Application.Exit();
+                                    break;
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            Log.WriteLine("Exception!! at recieve() " + ex.Message);
                         }
                     }
                 }

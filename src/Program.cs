@@ -19,8 +19,7 @@ namespace LorlaRia
             // handler hooks below, has somewhere to go.
             Log.initLog();
 
-            // High DPI mode を設定
-            Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+            // High DPI mode は App.config で設定
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             // Any exception on the UI thread is logged and then ends the message loop, so the
@@ -31,7 +30,9 @@ namespace LorlaRia
             // MainControl starts.
             NamedPipe.getInstance();
             
-            Application.Run(new MainControl());
+            var mainControl = new MainControl();
+            Application.Run(mainControl);
+            mainControl.Dispose();
 
             Log.WriteLine("Ended!!");
         }
