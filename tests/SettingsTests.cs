@@ -27,7 +27,9 @@ sealed class SavedValue : IDisposable
         mBefore = key?.GetValue(name);
     }
 
-    public static SavedValue Setting(string name) => new SavedValue(Registry.CurrentUser, @"Software\Velvodor\" + AppInfo.getAppName(), name);
+    public static readonly string SettingsPath = @"Software\Velvodor\" + AppInfo.getAppName();
+
+    public static SavedValue Setting(string name) => new SavedValue(Registry.CurrentUser, SettingsPath, name);
 
     public void Set(object? value)
     {
@@ -91,7 +93,7 @@ public class SettingsTests
         Assert.Equal(1, Settings.silent);
 
         Settings.deleteSilent();
-        using var key = Registry.CurrentUser.OpenSubKey(@"Software\Velvodor\" + AppInfo.getAppName());
+        using var key = Registry.CurrentUser.OpenSubKey(SavedValue.SettingsPath);
         Assert.Null(key!.GetValue("Silent"));
     }
 
@@ -99,7 +101,7 @@ public class SettingsTests
     public void DistributorIsReadFromTheMachineHive()
     {
         using var user = SavedValue.Setting("Distributor");
-        using var machine = new SavedValue(Registry.LocalMachine, @"Software\Velvodor\" + AppInfo.getAppName(), "Distributor");
+        using var machine = new SavedValue(Registry.LocalMachine, SavedValue.SettingsPath, "Distributor");
         user.Set(1);
         machine.Set(null);
         Assert.Equal(0, Settings.distributorExists);
