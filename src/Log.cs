@@ -95,18 +95,20 @@ namespace LorlaRia
 		public static void WriteLine(string logString, [CallerFilePath] string filePath = "", [CallerLineNumber] int lineNo = 0)
 		{
 			var now = DateTime.Now;
+			var owned = false;
 			try
 			{
-				if (sMutex.WaitOne(3 * 1000))
+				if (owned = sMutex.WaitOne(3 * 1000))
 				{
 					outputLog(now, logString, filePath, lineNo);
 				}
 			}
 			finally
 			{
-				// Runs even when the wait timed out, in which case the release throws because the
-				// mutex is not owned.
-				sMutex.ReleaseMutex();
+				if (owned)
+				{
+					sMutex.ReleaseMutex();
+				}
 			}
 		}
 		/// <summary>
@@ -116,9 +118,10 @@ namespace LorlaRia
 		public static void WriteLineDetail(string logString, [CallerFilePath] string filePath = "", [CallerLineNumber] int lineNo = 0)
 		{
 			var now = DateTime.Now;
+			var owned = false;
 			try
 			{
-				if (sMutex.WaitOne(3 * 1000))
+				if (owned = sMutex.WaitOne(3 * 1000))
 				{
 					// sTimer is null until restartDetail first runs, so calling this before
 					// initLog throws.
@@ -130,7 +133,10 @@ namespace LorlaRia
 			}
 			finally
 			{
-				sMutex.ReleaseMutex();
+				if (owned)
+				{
+					sMutex.ReleaseMutex();
+				}
 			}
 		}
 		// Restart detailed logging for a minute
@@ -138,9 +144,10 @@ namespace LorlaRia
 		{
 			// Logs before taking the mutex because WriteLine takes it itself.
 			WriteLine(string.Format("restartDetail(): {0}", sTimer != null));
+			var owned = false;
 			try
 			{
-				if (sMutex.WaitOne(3 * 1000))
+				if (owned = sMutex.WaitOne(3 * 1000))
 				{
 					if (sTimer == null)
 					{
@@ -151,7 +158,10 @@ namespace LorlaRia
 			}
 			finally
 			{
-				sMutex.ReleaseMutex();
+				if (owned)
+				{
+					sMutex.ReleaseMutex();
+				}
 			}
 		}
 		/// <summary>

@@ -159,6 +159,7 @@ internal class MellaniaCTICap : IDisposable
             int id = Process.GetCurrentProcess().Id;
             Log.WriteLine($"startMonitor(): id={id}");
             
+            mMonitorThread?.Stop();
             mMonitorThread = new MellaniaCTICapThread();
             mMonitorThread.OutputCommand += (sender, e) =>
             {
@@ -230,9 +231,9 @@ internal class MellaniaCTICap : IDisposable
                         {
                             Log.WriteLine("timeup!!");
                             wait.Stop();
-                            // Each restart creates a fresh MellaniaCTICapThread and assigns it to
-                            // mMonitorThread.
-                            startMonitor();
+                            // Each restart stops the old MellaniaCTICapThread, creates a fresh one
+                            // and assigns it to mMonitorThread.
+                            if (!_disposed) startMonitor();
                         };
                         wait.Start();
                             
@@ -248,6 +249,7 @@ internal class MellaniaCTICap : IDisposable
         catch (Exception exp)
         {
             Log.WriteLine("Exception!!" + exp);
+            mMonitoringProcess = null;
         }
         finally
         {
@@ -327,10 +329,10 @@ internal class MellaniaCTICap : IDisposable
             mHardPhoneProcess.EnableRaisingEvents = true;
             mHardPhoneProcess.Exited += (sender, e) =>
             {
+                // A late Exited from a process that a newer one has replaced leaves the field alone.
+                if (sender != mHardPhoneProcess) return;
                 Log.WriteLine($"mHardPhoneProcess exited: {mHardPhoneProcess?.ExitCode}");
                 
-                // This clears the field even when a newer process has replaced it, so a late
-                // Exited from an old process can drop the reference to the current one.
                 mHardPhoneProcess = null;
             };
             mHardPhoneProcess.Start();
@@ -340,6 +342,7 @@ internal class MellaniaCTICap : IDisposable
         catch (Exception exp)
         {
             Log.WriteLine("Exception!!" + exp);
+            mHardPhoneProcess = null;
 
             // This is raised directly, not through mContext, so it runs on the caller's thread and
             // reports the device as not connected.

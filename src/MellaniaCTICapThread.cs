@@ -12,7 +12,6 @@ namespace LorlaRia;
 internal class MellaniaCTICapThread
 {
     private Thread? mThread;
-    private NamedPipeServerStream? mPipeServer;
     private volatile bool mStopped = false;
 
     public event EventHandler<CommandArgs>? OutputCommand;
@@ -29,7 +28,18 @@ internal class MellaniaCTICapThread
     {
         Log.WriteLine("MellaniaCTICapThread.Stop()");
         mStopped = true;
-        mPipeServer?.Dispose();
+        // Disposing the server does not end a WaitForConnection, so a connection of its own does.
+        try
+        {
+            using (var client = new NamedPipeClientStream(".", AppInfo.getSchema(), PipeDirection.Out))
+            {
+                client.Connect(1000);
+            }
+        }
+        catch (Exception ex)
+        {
+            Log.WriteLine("Exception!! " + ex.Message);
+        }
         mThread?.Join(1000);
     }
 
@@ -39,10 +49,10 @@ internal class MellaniaCTICapThread
         {
             try
             {
-                using (mPipeServer = new NamedPipeServerStream(AppInfo.getSchema(), PipeDirection.In, NamedPipeServerStream.MaxAllowedServerInstances))
+                using (var pipeServer = new NamedPipeServerStream(AppInfo.getSchema(), PipeDirection.In, NamedPipeServerStream.MaxAllowedServerInstances))
                 {
-                    mPipeServer.WaitForConnection();
-                    using (var reader = new StreamReader(mPipeServer))
+                    pipeServer.WaitForConnection();
+                    using (var reader = new StreamReader(pipeServer))
                     {
                         string? request;
                         while ((request = reader.ReadLine()) != null)

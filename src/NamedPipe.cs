@@ -111,7 +111,7 @@ namespace LorlaRia
                     {
                         // An ended process makes GetProcessById throw, and both paths then fall
                         // through to exit.
-                        var process = Process.GetProcessById(mPid);
+                        using var process = Process.GetProcessById(mPid);
                         if (process != null && !process.HasExited)
                         {
                             return;

@@ -70,6 +70,7 @@ public class ProgramTests
             Assert.Empty(run.LinesWithin(3));
 
             Assert.Equal(Command("callStart"), run.Until("callStart", 70).Last());
+            Assert.Contains("end MellaniaCTICapThread", run.Log());
         }
         finally
         {
@@ -124,6 +125,11 @@ public class ProgramTests
             using var run = new LorlaRiaRun(bin: bin);
             run.Send(ChangeHardPhone("Mic"));
             Assert.Equal("{\"type\":\"hardphone\",\"connected\":false}", run.Until("hardphone").Last());
+
+            run.Send("{\"command\":\"abort\"}");
+            Assert.True(run.Process.WaitForExit(20000), "abort did not end LorlaRia");
+            run.Process.WaitForExit();
+            Assert.DoesNotContain("FATAL", run.Output);
         }
         finally
         {

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using Microsoft.Win32;
 using Xunit;
 
@@ -149,6 +151,34 @@ public class SettingsTests
         finally
         {
             foreach (var file in old) File.Delete(file);
+        }
+    }
+
+    [Fact]
+    public void LogDropsTheLineWhileAnotherThreadHoldsTheLog()
+    {
+        var log = (Mutex)typeof(Log).GetField("sMutex", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        using var held = new ManualResetEventSlim();
+        using var done = new ManualResetEventSlim();
+        var holder = new Thread(() =>
+        {
+            log.WaitOne();
+            held.Set();
+            done.Wait();
+            log.ReleaseMutex();
+        });
+        holder.Start();
+        held.Wait();
+        try
+        {
+            Log.WriteLine("dropped");
+            Log.WriteLineDetail("dropped");
+            Log.restartDetail();
+        }
+        finally
+        {
+            done.Set();
+            holder.Join();
         }
     }
 }
