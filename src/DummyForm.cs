@@ -20,9 +20,6 @@ namespace LorlaRia
             // live window.
             ShowInTaskbar = false;
             Opacity = 0;
-
-            var appName = AppInfo.getAppName();
-            var version = AppInfo.getVersion();
         }
 
         /// <summary>

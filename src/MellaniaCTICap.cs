@@ -273,11 +273,9 @@ internal class MellaniaCTICap : IDisposable
                 mHardPhoneProcess = null;
             }
             
-            string microphoneName = iMicrophoneName;
-            
             var info = new ProcessStartInfo {
                 FileName = AppDomain.CurrentDomain.BaseDirectory + @"helper\HardPhoneProcess.exe",
-                ArgumentList = { mAppName, id.ToString(), microphoneName ?? "", iStopTime.ToString() },
+                ArgumentList = { mAppName, id.ToString(), iMicrophoneName ?? "", iStopTime.ToString() },
                 WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory + @"\helper",
                 CreateNoWindow = true,
                 UseShellExecute = false,
